@@ -1,0 +1,4 @@
+namespace ValteMex.PelvaRen.Common
+{
+	public delegate void ExtendableEventArgsHandler(object sender, ExtendableEventArgs e);
+}
