@@ -45,7 +45,7 @@ namespace ValteMex.Licensing.KiwiCatTools.COMWrapper
     public void StoreLicense(string appName, string appVersion, LicenseTypeWrapper type, byte[] licenseBytes)
     {
       // Legacy entry point. The version string is turned into a license version and passed to
-      // StoreLicenseGen3, which has an empty body, so nothing is stored either way.
+      // StoreLicenseGen3, which stores the license.
       StoreLicenseGen3(appName, LicenseHelper.GetLicenseVersionFromProductVersion(appVersion), type, licenseBytes);
     }
 
@@ -58,6 +58,7 @@ namespace ValteMex.Licensing.KiwiCatTools.COMWrapper
     /// <param name="licenseBytes">array of bytes containing license to store.</param>
     public void StoreLicenseGen3(string appName, int licenseVersion, LicenseTypeWrapper type, byte[] licenseBytes)
     {
+      licenseManager.StoreLicense(appName, licenseVersion, (LicenseType)type, licenseBytes);
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ namespace ValteMex.PelvaRen.Common
         }
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        public IAsyncResult BeginInvoke(Delegate method, object[] args)
+        public IAsyncResult BeginInvoke(Delegate method, params object[] args)
         {
             return BeginInvoke(method, args, null, null);
         }

@@ -441,7 +441,7 @@ namespace ValteMex.PelvaRen.Data
                         //- Skip records. -//
                         for (; args.RecordsFound < args.Offset; args.RecordsFound++)
                         {
-                            rdr.Read();
+                            if (!rdr.Read()) break;
                         }
 
                         long end = args.Offset + args.PageSize;
@@ -570,7 +570,7 @@ namespace ValteMex.PelvaRen.Data
                     //- Skip records. -//
                     for (; args.RecordsFound < args.Offset; args.RecordsFound++)
                     {
-                        rdr.Read();
+                        if (!rdr.Read()) break;
                     }
 
                     while (rdr.Read())

@@ -366,7 +366,8 @@ namespace ValteMex.PelvaRen.Data
         {
             // The object is prepared before it becomes visible to the processors through the
             // queue.
-            QueryProcessor.PreparQueryObject(this, queryObj);
+            if (!QueryProcessor.PreparQueryObject(this, queryObj))
+                return;
 
             lock (_queue)
             {

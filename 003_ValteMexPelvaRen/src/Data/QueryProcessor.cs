@@ -193,10 +193,22 @@ namespace ValteMex.PelvaRen.Data
 		{
 			try
 			{
+				string sql = (string) queryObj["Sql"];
+				DataTable table = Shared.GetEmptyTable(sql, (string) queryObj["EventName"]);
+				object[] values = new object[table.Columns.Count];
 				// Iterate queryable. This will execute SQL query agains database.
 				foreach (EventDbEntry row in Manager.Db)
 				{
+					using (SqlCeCommand cmd = new SqlCeCommand(sql, row.DbFile.Connection))
+					using (SqlCeDataReader rdr = cmd.ExecuteReader())
+						while (rdr.Read())
+						{
+							rdr.GetValues(values);
+							table.Rows.Add(values);
+						}
 				}
+				queryObj["ResultTable"] = table;
+				queryObj["Status"] = "Success";
 			}
 			catch (SqlCeException ex)
 			{
@@ -498,7 +510,7 @@ namespace ValteMex.PelvaRen.Data
 			}
 		}
 
-		internal static void PreparQueryObject(object sender, IDictionary<string, object> queryObj)
+		internal static bool PreparQueryObject(object sender, IDictionary<string, object> queryObj)
 		{
 			try
 			{
@@ -516,9 +528,14 @@ namespace ValteMex.PelvaRen.Data
 			catch (Exception ex)
 			{
 				LogProxy.Logger.Write(sender, ex, LogType.Error);
+				queryObj["Status"] = "Failed";
+				queryObj["Errrors"] = new List<Exception> { ex };
+				queryObj["QueryTime"] = HighResTime.GetTime();
 				PostProcessQueryObject(sender, queryObj);
 				SignalQueryObj(sender, queryObj);
+				return false;
 			}
+			return true;
 		}
 
 		internal static void PostProcessQueryObject(object sender, IDictionary<string, object> queryObj)
