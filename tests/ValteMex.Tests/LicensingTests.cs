@@ -48,6 +48,10 @@ namespace ValteMex.Tests
             Assert.Throws<NullReferenceException>(() => manager.GetLicense("Refused", "9.4", false, DateTime.Today).LicenseType);
 
             Assert.Throws<ArgumentException>(() => manager.GetLicenseGen3("Refused", "9", string.Empty, 9, DateTime.Today, false, true));
+
+            ProductLicenseWrapper interactive = null;
+            Assert.Equal(new[] { "Activate Empty" }, ShowModally(() => interactive = manager.GetLicenseGen3("Empty", "9.4", string.Empty, 9, DateTime.Today, true, true)));
+            Assert.Throws<NullReferenceException>(() => interactive.ActivationKey);
         }
 
         [Fact]
