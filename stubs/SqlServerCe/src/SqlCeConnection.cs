@@ -19,17 +19,7 @@ namespace System.Data.SqlServerCe
 
         public ConnectionState State => Inner.State;
 
-        public void Open()
-        {
-            try
-            {
-                Inner.Open();
-            }
-            catch (SqliteException ex)
-            {
-                throw new SqlCeException(ex);
-            }
-        }
+        public void Open() => SqlCeException.Wrap(() => { Inner.Open(); return 0; });
 
         public void Close() => Inner.Close();
 
@@ -44,10 +34,12 @@ namespace System.Data.SqlServerCe
         /// </summary>
         internal static string ToSqlite(string connectionString, bool failIfMissing)
         {
-            var sqlCe = new DbConnectionStringBuilder { ConnectionString = connectionString };
             return string.Format("Data Source={0};Version=3;FailIfMissing={1};Default Timeout=60;Synchronous=Normal",
-                sqlCe["Data Source"], failIfMissing);
+                DataSource(connectionString), failIfMissing);
         }
+
+        internal static string DataSource(string connectionString)
+            => (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Data Source"];
     }
 
     public sealed class SqlCeTransaction : IDisposable
@@ -80,7 +72,7 @@ namespace System.Data.SqlServerCe
         /// </summary>
         public void CreateDatabase()
         {
-            string path = (string)new DbConnectionStringBuilder { ConnectionString = _connectionString }["Data Source"];
+            string path = SqlCeConnection.DataSource(_connectionString);
             if (IO.File.Exists(path))
                 throw new SqlCeException("File already exists. Try using a different database name. [ File name = " + path + " ]");
             using (var connection = new SqliteConnection(SqlCeConnection.ToSqlite(_connectionString, false)))
