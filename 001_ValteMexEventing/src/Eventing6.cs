@@ -1271,10 +1271,14 @@ namespace ValteMex.Eventing
                             result = DateTime.FromFileTime((long)var.FileTimeVal);
                             break;
                         }
+                    // SysTimeVal points to a native SYSTEMTIME: eight 16-bit fields, wYear, wMonth,
+                    // wDayOfWeek, wDay, wHour, wMinute, wSecond and wMilliseconds.
                     case EventVariantType.SysTime:
                         {
                             //If you want SysTime representation in c#.
-                            DateTime SysTime = new System.DateTime((long)var.SysTimeVal);
+                            IntPtr st = new IntPtr((long)var.SysTimeVal);
+                            DateTime SysTime = new System.DateTime(Marshal.ReadInt16(st, 0), Marshal.ReadInt16(st, 2), Marshal.ReadInt16(st, 6),
+                                Marshal.ReadInt16(st, 8), Marshal.ReadInt16(st, 10), Marshal.ReadInt16(st, 12), Marshal.ReadInt16(st, 14));
                             result = SysTime;
                             break;
                         }

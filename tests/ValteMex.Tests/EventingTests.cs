@@ -53,6 +53,8 @@ namespace ValteMex.Tests
             IntPtr guid = Marshal.AllocHGlobal(16);
             var id = Guid.NewGuid();
             Marshal.Copy(id.ToByteArray(), 0, guid, 16);
+            IntPtr sysTime = Marshal.AllocHGlobal(16);
+            Marshal.Copy(new short[] { 2026, 12, 0, 13, 10, 0, 0, 250 }, 0, sysTime, 8);
             try
             {
                 var now = new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Local);
@@ -63,6 +65,7 @@ namespace ValteMex.Tests
                 Assert.Equal(true, Convert(Eventing6.EventVariantType.Boolean, new Eventing6.EventVariant { Int32Val = 2 }));
                 Assert.Equal(false, Convert(Eventing6.EventVariantType.Boolean, new Eventing6.EventVariant { Int32Val = 0 }));
                 Assert.Equal(now, Convert(Eventing6.EventVariantType.FileTime, new Eventing6.EventVariant { FileTimeVal = (ulong)now.ToFileTime() }));
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0, 250), Convert(Eventing6.EventVariantType.SysTime, new Eventing6.EventVariant { SysTimeVal = (ulong)sysTime.ToInt64() }));
                 Assert.Equal(id, Convert(Eventing6.EventVariantType.Guid, new Eventing6.EventVariant { GuidVal = guid }));
                 Assert.Null(Convert(Eventing6.EventVariantType.Array | Eventing6.EventVariantType.UInt16, new Eventing6.EventVariant()));
             }
@@ -70,6 +73,7 @@ namespace ValteMex.Tests
             {
                 Marshal.FreeHGlobal(text);
                 Marshal.FreeHGlobal(guid);
+                Marshal.FreeHGlobal(sysTime);
             }
         }
 

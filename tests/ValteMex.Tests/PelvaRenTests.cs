@@ -213,6 +213,12 @@ namespace ValteMex.Tests
             Assert.Equal(30, Db.Params.MaxUserSetDataRetention);
             Assert.Equal(new long[] { 3 }, Eids(Query(EventDbQueryType.GetEvents, All, (QueryKey.RecordOffset, 0), (QueryKey.RecordsToReturn, 10))));
             Assert.Contains("Query Exe Timeout                 300 s", Logger.GetDiagnosticReport());
+
+            // Now the only file's newest event is past the limit too: its old rows go, the file stays.
+            Write("01/16/2020", "old again");
+            Db.DoMaintenance();
+            Assert.Equal(1, Db.Count);
+            Assert.Equal(new long[] { 3 }, Eids(Query(EventDbQueryType.GetEvents, All, (QueryKey.RecordOffset, 0), (QueryKey.RecordsToReturn, 10))));
         }
 
         [Fact]
@@ -220,14 +226,27 @@ namespace ValteMex.Tests
         {
             Start();
             Write("12/01/2026", "a", "b", "c");
+            // a table listed before EventCount must not hide it from the next flush
+            new SqlCeCommand("CREATE TABLE Archive (Id BIGINT)", Db[0].DbFile.Connection).ExecuteNonQuery();
             Assert.Equal(3L, Count());
+            Db.DoMaintenance();
+            Write("12/02/2026", "d");
+            Assert.Equal(4L, Count());
             Db.DoMaintenance();
             Logger.Stop();
 
             Start();
             var cached = (EventDbFile.CacheEntry)Db[0].DbFile.Cache["FROM PelvaRenEvent"];
-            Assert.Equal(3L, cached.Count);
-            Assert.Equal(3L, cached.MaxEID);
+            Assert.Equal(4L, cached.Count);
+            Assert.Equal(4L, cached.MaxEID);
+        }
+
+        [Fact]
+        public void CloseOnTheManagersOwnThreadDisposesItAtOnce()
+        {
+            Start();
+            EventDbManager.Instance.Invoke(new System.Threading.ThreadStart(EventDbManager.Close), null);
+            Assert.Null(EventDbManager.Instance);
         }
 
         [Fact]
@@ -270,6 +289,31 @@ namespace ValteMex.Tests
             Logger.Stop();
             Assert.Equal("ServerDisconnected", client.StandardOutput.ReadLine());
             Assert.True(client.WaitForExit(30000));
+        }
+
+        [Fact]
+        public void EveryHandlerHearsClientsConnectAndCloseAndTheServerClose()
+        {
+            Start();
+            var server = (EventManagerServerProxy)new EventManagerServerProxy().GetInstance();
+            int connected = 0, disconnected = 0;
+            for (int i = 0; i < 2; i++)
+            {
+                server.ClientConnected += (sender, e) => System.Threading.Interlocked.Increment(ref connected);
+                server.ClientDisconnected += (sender, e) => System.Threading.Interlocked.Increment(ref disconnected);
+            }
+            var first = new EventManagerClientProxy { Name = "first" };
+            var second = new EventManagerClientProxy { Name = "second" };
+            first.Open();
+            second.Open();
+            first.Close();
+            WaitFor(() => connected == 4 && disconnected == 2);
+
+            int heard = 0;
+            second.ServerDisconnected += (sender, e) => System.Threading.Interlocked.Increment(ref heard);
+            second.ServerDisconnected += (sender, e) => System.Threading.Interlocked.Increment(ref heard);
+            Logger.Stop();
+            WaitFor(() => heard == 2);
         }
 
         private static long Count() => (long)((DataTable)Query(EventDbQueryType.EventCount, All)[QueryKey.ResultTable]).Rows[0][0];

@@ -71,10 +71,10 @@ namespace ValteMex.PelvaRen.Common
                     // gives 3, and a count of 0 falls back to 1.
                     long value = currentProcess.ProcessorAffinity.ToInt64();
                     long num = 0L;
-                    long num2 = value;
+                    ulong num2 = (ulong)value;
                     while (num2 > 0)
                     {
-                        num += (num2 & 1);
+                        num += (long)(num2 & 1);
                         num2 >>= 1;
                     }
                     if (num == 0L)
@@ -213,7 +213,7 @@ namespace ValteMex.PelvaRen.Common
                 WaitHandle asyncWaitHandle = invokeEntry.AsyncWaitHandle;
                 while (!flag)
                 {
-                    if (!_baseThread.IsAlive)
+                    if (!_baseThread.IsAlive && !invokeEntry.IsCompleted)
                     {
                         throw new InvalidAsynchronousStateException();
                     }
@@ -266,7 +266,7 @@ namespace ValteMex.PelvaRen.Common
                 // Invoke.
                 while (!flag)
                 {
-                    if (!_baseThread.IsAlive)
+                    if (!_baseThread.IsAlive && !invokeEntry.IsCompleted)
                     {
                         throw new InvalidAsynchronousStateException("BaseThread has exited while waiting for Invoke() to complete.");
                     }

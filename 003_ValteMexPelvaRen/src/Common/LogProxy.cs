@@ -112,11 +112,13 @@ namespace ValteMex.PelvaRen.Common
                 catch (Exception ex)
                 {
                     Trace.WriteLine("Log Writer unassigned on exception in it: " + ex.Message);
-                    LogWriter = (WriteToLog)Delegate.Remove(LogWriter, writeEntry);
+                    LogWriter -= writeEntry;
                 }
             }
         }
 
+        // Serialized, so the timer's flush and an explicit one write their entries in order.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Flush()
         {
             try

@@ -57,8 +57,7 @@ namespace ValteMex.PelvaRen.Data
         /// </summary>
         public string FileName
         {
-            // The name is cached on first read and never reset, so it keeps the first path's name
-            // after Path switches to another file.
+            // The name is cached on first read and reset whenever Path switches to another file.
             get { return _fileName ?? (_fileName = System.IO.Path.GetFileNameWithoutExtension(_path)); }
         }
 
@@ -83,9 +82,9 @@ namespace ValteMex.PelvaRen.Data
                 {
                     // DB DOES NOT EXIST
                     string dir = System.IO.Path.GetDirectoryName(value);
-                    // GetDirectoryName returns null or empty for a bare file name, and
-                    // Directory.Exists then returns false, so CreateDirectory would throw.
-                    if (!Directory.Exists(dir))
+                    // GetDirectoryName returns null or empty for a bare file name, which
+                    // names the current directory, so there is nothing to create.
+                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     {
                         Directory.CreateDirectory(dir);
                     }
@@ -94,14 +93,17 @@ namespace ValteMex.PelvaRen.Data
                     using (SqlCeEngine engine = new SqlCeEngine(connStr))
                     {
                         engine.CreateDatabase();
-                        // When the file does not exist, the previous connection is replaced
-                        // without being closed.
+                        // When the file does not exist, the previous connection is closed
+                        // before it is replaced.
+                        if (null != _connection && _connection.State == System.Data.ConnectionState.Open)
+                            _connection.Close();
                         _connection = new SqlCeConnection(connStr);
                         _connection.Open();
                         OnNewDbCreated(_connection);
                         // _path is set only after OnNewDbCreated succeeds; if table creation
                         // throws, the file exists but Path is unchanged.
                         _path = value;
+                        _fileName = null;
                         OnDbConnectionOpen(_connection);
                     }
                 }
@@ -109,6 +111,7 @@ namespace ValteMex.PelvaRen.Data
                 {
                     // If path is about to change, switch db
                     _path = value;
+                    _fileName = null;
                     // Setting the same existing path again, ignoring case, does nothing and keeps
                     // the open connection.
                     if (null != _connection && _connection.State == System.Data.ConnectionState.Open)

@@ -175,10 +175,10 @@ namespace ValteMex.PelvaRen.Data
                         lock (MaintenanceLock)
                         {
                             EventDbEntry entry = _entries[_entries.Count - 1];
-                            // The base "Event.sdf" file is never deleted while it is the only file
-                            // or is younger than the retention period. In those cases only its
+                            // The only file, and the base "Event.sdf" file while it is younger than
+                            // the retention period, are never deleted. In those cases only their
                             // expired rows are purged, so the folder keeps a database.
-                            if (entry.DbFile.Path.EndsWith("Event.sdf", StringComparison.OrdinalIgnoreCase))
+                            if (_entries.Count == 1 || entry.DbFile.Path.EndsWith("Event.sdf", StringComparison.OrdinalIgnoreCase))
                             {
                                 int x = entry.DbFile.Age;
                                 if (_entries.Count == 1)
@@ -338,7 +338,8 @@ namespace ValteMex.PelvaRen.Data
                                 if (Params.MaxUserSetDataRetention > 0 && Count > 0)
                                 {
                                     // The whole oldest file is dropped once it is older than the
-                                    // limit; otherwise only its expired rows are purged.
+                                    // limit, unless it is the only one; otherwise only its expired
+                                    // rows are purged.
                                     if (_entries[_entries.Count - 1].DbFile.Age> Params.MaxUserSetDataRetention)
                                     {
                                         DeleteAgedFile();

@@ -146,7 +146,7 @@ namespace ValteMex.PelvaRen.Data
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -156,7 +156,11 @@ namespace ValteMex.PelvaRen.Data
             {
                 try
                 {
-                    if (_cmdInsertSyslogMsg != null) _cmdInsertSyslogMsg.Dispose();
+                    if (_cmdInsertSyslogMsg != null)
+                    {
+                        _cmdInsertSyslogMsg.Connection.Close();
+                        _cmdInsertSyslogMsg.Dispose();
+                    }
                     LogProxy.Logger.Write(this, string.Format(Resources.Info_EventDbFileClosed, FileName, Size), LogType.Verbose);
                 }
                 catch (Exception ex)
@@ -217,7 +221,7 @@ namespace ValteMex.PelvaRen.Data
                         cmdEventCount.CommandText = "SELECT * FROM INFORMATION_SCHEMA.TABLES";
                         using (SqlCeDataReader reader = cmdEventCount.ExecuteReader())
                         {
-                            if (reader.Read())
+                            while (!tableExists && reader.Read())
                             {
                                 for (int i = 0; i < reader.FieldCount; i++)
                                     if (reader[i].Equals("EventCount"))
@@ -629,11 +633,13 @@ namespace ValteMex.PelvaRen.Data
         private void UpdateEventCountCache(string cacheKey)
         {
             CacheEntry entry;
+            long maxEID;
             lock (this.Cache)
             {
                 entry = (CacheEntry)Cache[cacheKey];
                 if (entry == null)
                     return;
+                maxEID = entry.MaxEID;
             }
 
             //- Create a sql query that returns all events after MaxEID. -//
@@ -643,12 +649,12 @@ namespace ValteMex.PelvaRen.Data
                 int whereIdx = strSql.IndexOf("WHERE ", StringComparison.OrdinalIgnoreCase);
                 if (whereIdx <= 0)
                 {
-                    strSql += string.Format(" WHERE EID>{0}", entry.MaxEID);
+                    strSql += string.Format(" WHERE EID>{0}", maxEID);
                 }
                 else
                 {
                     string whereString = strSql.Substring(whereIdx, 5);
-                    strSql = strSql.Replace(whereString, string.Format("WHERE (EID>{0}) AND", entry.MaxEID));
+                    strSql = strSql.Replace(whereString, string.Format("WHERE (EID>{0}) AND", maxEID));
                 }
 
                 //- Execute this query and update the event count cache with new values. -//
@@ -659,10 +665,14 @@ namespace ValteMex.PelvaRen.Data
                     count = result == null || result == System.DBNull.Value ? 0 : System.Convert.ToInt64(result);
                 }
 
-                entry.Count += count;
-                entry.MaxEID = MaxEID;
                 lock (this.Cache)
                 {
+                    // Only the first thread to count past maxEID adds its count.
+                    if (entry.MaxEID == maxEID)
+                    {
+                        entry.Count += count;
+                        entry.MaxEID = MaxEID;
+                    }
                     Cache[cacheKey] = entry;
                 }
 

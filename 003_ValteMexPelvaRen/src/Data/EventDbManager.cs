@@ -147,6 +147,8 @@ namespace ValteMex.PelvaRen.Data
                 _disposeWatchdog = new System.Threading.Timer(DisposeFailedTimer, null, Intervals.WaitDisposedTimeout, 0);
                 if (InvokeRequired)
                     Invoke(new ThreadStart(DoDispose), null);
+                else
+                    DoDispose();
             }
         }
 

@@ -91,13 +91,14 @@ namespace ValteMex.PelvaRen.Data
                     string modulePathName = Process.GetCurrentProcess().StartInfo.FileName;
                     if (string.IsNullOrEmpty(modulePathName)) {
                         var mainModule = Process.GetCurrentProcess().MainModule;
-                        if (null == mainModule) return;
-                        modulePathName = mainModule.FileName;
+                        if (null != mainModule)
+                            modulePathName = mainModule.FileName;
                     }
                     // The log goes beside the executable; when StartInfo.FileName is empty the
                     // main module's path is used instead, and without either no trace file name is
                     // set.
-                    LogProxy.TraceFileName = Path.Combine(Path.GetDirectoryName(modulePathName), "EventManager.log");
+                    if (!string.IsNullOrEmpty(modulePathName))
+                        LogProxy.TraceFileName = Path.Combine(Path.GetDirectoryName(modulePathName), "EventManager.log");
                 }
                 catch (Exception e)
                 {

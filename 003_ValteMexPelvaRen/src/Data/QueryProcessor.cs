@@ -150,9 +150,15 @@ namespace ValteMex.PelvaRen.Data
 
 		private void QueryCompleted(IDictionary<string, object> queryObj)
 		{
-			PostProcessQueryObject(this, queryObj);
 			lock (QueryQueue)
+			{
+				// A query that timed out is completed already; its worker, finishing later,
+				// must not complete it again nor clear the next query's marker.
+				if (_currentQueryObj != queryObj)
+					return;
 				_currentQueryObj = null;
+			}
+			PostProcessQueryObject(this, queryObj);
 			SignalQueryObj(this, queryObj);
 		}
 
@@ -561,8 +567,8 @@ namespace ValteMex.PelvaRen.Data
 
 		internal static void WaitQueryProcessed(IDictionary<string, object> queryObj)
 		{
-			if (queryObj.ContainsKey("WaitHandle"))
-				((ManualResetEvent)queryObj["WaitHandle"]).WaitOne(Intervals.QueryTimeout, false);
+			if (queryObj.TryGetValue("WaitHandle", out object waitHandle))
+				(waitHandle as ManualResetEvent)?.WaitOne(Intervals.QueryTimeout, false);
 		}
 
 		internal static void SignalQueryObj(object sender, IDictionary<string, object> queryObj)

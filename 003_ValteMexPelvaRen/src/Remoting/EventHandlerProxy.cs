@@ -48,9 +48,9 @@ namespace ValteMex.PelvaRen.Remoting
 
         public void HandleRemoteEvent(object sender, EventArgs e)
         {
-            if (_remoteEvent != null)
+            lock (_lock)
             {
-                lock (_lock)
+                if (_remoteEvent != null)
                     foreach (EventHandler handler in _remoteEvent.GetInvocationList())
                         try
                         {
@@ -62,6 +62,11 @@ namespace ValteMex.PelvaRen.Remoting
                             {
                                 LogProxy.Logger.Write(this, ex, LogType.Error);
                                 UnassignFailingEventHandler(ref _remoteEvent, handler);
+                                if (_remoteEvent == null) // last handler
+                                {
+                                    _isLocalHandlersAssigned = false;
+                                    Connect?.Invoke(false);
+                                }
                             }
                             else
                                 RemoteEventExceptionHandler(handler.Target, new UnhandledExceptionEventArgs(ex, false));

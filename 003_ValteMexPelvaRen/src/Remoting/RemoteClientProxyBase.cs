@@ -15,6 +15,9 @@ namespace ValteMex.PelvaRen.Remoting
 	{
 		protected RemoteServerProxyBase Server;
 
+		// Client proxies open in this process; the last one to close unregisters the shared channel.
+		static int _openCount;
+
 		public RemoteClientProxyBase()
 		{
 		}
@@ -44,6 +47,8 @@ namespace ValteMex.PelvaRen.Remoting
 
 		protected override void OnClose()
 		{
+			if (System.Threading.Interlocked.Decrement(ref _openCount) > 0)
+				return;
 			IChannel chn = ChannelServices.GetChannel("ipc");
 			if (chn != null)
 				ChannelServices.UnregisterChannel(chn);
@@ -72,6 +77,7 @@ namespace ValteMex.PelvaRen.Remoting
 			IServerProxyInstance srvProxy = (IServerProxyInstance) Activator.GetObject(
 				typeof (IServerProxyInstance), objUrl);
 			Server = srvProxy.GetInstance() as RemoteServerProxyBase;
+			System.Threading.Interlocked.Increment(ref _openCount);
 		}
 
 		protected override void OnOpened()
@@ -92,7 +98,8 @@ namespace ValteMex.PelvaRen.Remoting
 					UnassignFromClosedEventHandlers(remoteProxy);
 					
 					if (ServerDisconnected != null)
-						ServerDisconnected.BeginInvoke(this, EventArgs.Empty, null, null);
+						foreach (EventHandler handler in ServerDisconnected.GetInvocationList())
+							handler.BeginInvoke(this, EventArgs.Empty, null, null);
 
 					Dispose();
 				}

@@ -62,6 +62,8 @@ namespace ValteMex.PelvaRen.Remoting
                 {
                     if (_isOpen)
                     {
+                        // Cleared at once, so a Close that a peer's notification starts meanwhile returns.
+                        _isOpen = false;
                         LogProxy.Logger.Write(this, string.Format(Resources.Info_ProxyClosing, Name, Id), LogType.Verbose);
                         hasPeers = RaiseClosedEvent();
                     }

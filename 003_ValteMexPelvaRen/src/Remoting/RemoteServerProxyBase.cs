@@ -89,7 +89,8 @@ namespace ValteMex.PelvaRen.Remoting
             {
                 var args = new ExtendableEventArgs(new Dictionary<string, object>() { { "RemoteCleint", remoteProxy } });
 
-                ClientConnected.BeginInvoke(this, args, AsyncInvokeCallback, ClientConnected);
+                foreach (EventHandler handler in ClientConnected.GetInvocationList())
+                    handler.BeginInvoke(this, args, AsyncInvokeCallback, handler);
             }
         }
 
@@ -101,7 +102,8 @@ namespace ValteMex.PelvaRen.Remoting
             {
                 var args = new ExtendableEventArgs(new Dictionary<string, object>() { { "RemoteCleint", remoteProxy } });
 
-                ClientDisconnected.BeginInvoke(this, args, AsyncInvokeCallback, ClientDisconnected);
+                foreach (EventHandler handler in ClientDisconnected.GetInvocationList())
+                    handler.BeginInvoke(this, args, AsyncInvokeCallback, handler);
             }
         }
 
