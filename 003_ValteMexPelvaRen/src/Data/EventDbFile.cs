@@ -665,13 +665,14 @@ namespace ValteMex.PelvaRen.Data
                     count = result == null || result == System.DBNull.Value ? 0 : System.Convert.ToInt64(result);
                 }
 
+                long newMaxEID = MaxEID;
                 lock (this.Cache)
                 {
                     // Only the first thread to count past maxEID adds its count.
                     if (entry.MaxEID == maxEID)
                     {
                         entry.Count += count;
-                        entry.MaxEID = MaxEID;
+                        entry.MaxEID = newMaxEID;
                     }
                     Cache[cacheKey] = entry;
                 }
