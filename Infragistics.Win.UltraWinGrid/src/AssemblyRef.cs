@@ -17,13 +17,13 @@ namespace Infragistics.Win.UltraWinGrid
 #region Internal Assembly Constants
 
 		// ** Please ensure these constants are updated appropriately when the assembly version is incremented. **
-		internal const string BinderAssemblyName			= "Pelvalio.Win.UltraWinGrid.v7.2";
+		internal const string BinderAssemblyName			= "Infragistics.Win.UltraWinGrid.v7.2";
 		/// <summary>
 		/// Kept identical to BinderAssemblyName; its v7.2 suffix should match the version in the
 		/// references below.
 		/// </summary>
-		internal const string AssemblyName						= "Pelvalio.Win.UltraWinGrid.v7.2";
-		internal const string AssemblyProduct					= "Pelvalio.Win.UltraWinGrid";
+		internal const string AssemblyName						= "Infragistics.Win.UltraWinGrid.v7.2";
+		internal const string AssemblyProduct					= "Infragistics.Win.UltraWinGrid";
 		internal const string AssemblyDescriptionBase			= "Infragistics UltraGrid control class library";
 		internal const string Configuration						= "Release";
 		internal const string ProductTitleSuffix				= "";
@@ -38,7 +38,7 @@ namespace Infragistics.Win.UltraWinGrid
 		/// Shared by Design and FormulaBuilderDesign, so changing it renames both referenced
 		/// assemblies at once.
 		/// </summary>
-		private const String AssemblyPrefix						= "Pelvalio";
+		private const String AssemblyPrefix						= "Infragistics";
 		/// <summary>
 		/// Full strong names used to load the design-time assembly; the version, culture and public
 		/// key token must match the deployed assembly exactly, or loading fails.
