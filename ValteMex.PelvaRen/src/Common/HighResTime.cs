@@ -11,11 +11,11 @@ namespace ValteMex.PelvaRen.Common
 
         [DllImport("kernel32.dll")]
         [SuppressUnmanagedCodeSecurity]
-        static extern bool QueryPerformanceCounter(out long beepType);
+        static extern bool QueryPerformanceCounter(out long performanceCount);
 
         [DllImport("kernel32.dll")]
         [SuppressUnmanagedCodeSecurity]
-        static extern bool QueryPerformanceFrequency(out long beepType);
+        static extern bool QueryPerformanceFrequency(out long frequency);
 
         static readonly double BaseFrequency;
 
@@ -43,10 +43,10 @@ namespace ValteMex.PelvaRen.Common
         static HighResTime()
         {
             _factor = 1;
-            if (QueryPerformanceFrequency(out long x))
+            if (QueryPerformanceFrequency(out long frequency))
             {
-                BaseFrequency = x;
-                _factor = 10000000 / BaseFrequency;
+                BaseFrequency = frequency;
+                _factor = TimeSpan.TicksPerSecond / BaseFrequency;
                 HighResAvailable = true;
             }
             SyncDateTime();
@@ -61,8 +61,8 @@ namespace ValteMex.PelvaRen.Common
         {
             if (HighResAvailable)
             {
-                QueryPerformanceCounter(out long x);
-                return x / BaseFrequency - StartupTime;
+                QueryPerformanceCounter(out long currTicks);
+                return currTicks / BaseFrequency - StartupTime;
             }
             else
                 return 0;

@@ -69,19 +69,18 @@ namespace ValteMex.PelvaRen.Common
                 {
                     // Counts the set bits of the affinity mask. For example, mask 0b1011 (11)
                     // gives 3, and a count of 0 falls back to 1.
-                    long value = currentProcess.ProcessorAffinity.ToInt64();
-                    long num = 0L;
-                    ulong num2 = (ulong)value;
-                    while (num2 > 0)
+                    long count = 0L;
+                    ulong mask = (ulong)currentProcess.ProcessorAffinity.ToInt64();
+                    while (mask > 0)
                     {
-                        num += (long)(num2 & 1);
-                        num2 >>= 1;
+                        count += (long)(mask & 1);
+                        mask >>= 1;
                     }
-                    if (num == 0L)
+                    if (count == 0L)
                     {
                         return 1;
                     }
-                    return (int)num;
+                    return (int)count;
                 }
             }
         }
@@ -209,9 +208,9 @@ namespace ValteMex.PelvaRen.Common
             // Synchronous entries ran inline and are already complete.
             if (!invokeEntry.Synchronous)
             {
-                bool flag = false;
+                bool signaled = false;
                 WaitHandle asyncWaitHandle = invokeEntry.AsyncWaitHandle;
-                while (!flag)
+                while (!signaled)
                 {
                     if (!_baseThread.IsAlive && !invokeEntry.IsCompleted)
                     {
@@ -219,7 +218,7 @@ namespace ValteMex.PelvaRen.Common
                     }
                     // Waits in one-second slices so a dead worker raises an exception instead of
                     // leaving the caller blocked forever.
-                    flag = asyncWaitHandle.WaitOne(1000, false);
+                    signaled = asyncWaitHandle.WaitOne(1000, false);
                 }
             }
             if (invokeEntry.Ex != null)
@@ -260,17 +259,17 @@ namespace ValteMex.PelvaRen.Common
                     _que.Enqueue(invokeEntry);
                     _threadTrigger.Set();
                 }
-                bool flag = false;
+                bool signaled = false;
                 WaitHandle asyncWaitHandle = invokeEntry.AsyncWaitHandle;
                 // Same one-second polling as EndInvoke, so a worker that has exited cannot hang
                 // Invoke.
-                while (!flag)
+                while (!signaled)
                 {
                     if (!_baseThread.IsAlive && !invokeEntry.IsCompleted)
                     {
                         throw new InvalidAsynchronousStateException("BaseThread has exited while waiting for Invoke() to complete.");
                     }
-                    flag = asyncWaitHandle.WaitOne(1000, false);
+                    signaled = asyncWaitHandle.WaitOne(1000, false);
                 }
             }
             if (invokeEntry.Ex != null)

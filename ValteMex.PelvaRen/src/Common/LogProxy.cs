@@ -89,8 +89,8 @@ namespace ValteMex.PelvaRen.Common
             var mod = proc.MainModule;
             if (mod != null)
             {
-                string _kiwi = mod.FileName;
-                _defaultTraceFileName = Path.Combine(Path.GetDirectoryName(_kiwi), Path.GetFileNameWithoutExtension(_kiwi) + ".trace.log");
+                string fileName = mod.FileName;
+                _defaultTraceFileName = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName) + ".trace.log");
                 TraceFileName = _defaultTraceFileName;
             }
 
@@ -137,7 +137,7 @@ namespace ValteMex.PelvaRen.Common
 
                 foreach (CacheEntry args in cache)
                 {
-                    if ((int)KiwiTraceSwitch.Level > (int)TraceLevel.Off)
+                    if (KiwiTraceSwitch.Level > TraceLevel.Off)
                         WriteTrace(args);
 
                     if (LogWriter != null)
