@@ -180,7 +180,7 @@ namespace ValteMex.PelvaRen.Data
                             // expired rows are purged, so the folder keeps a database.
                             if (_entries.Count == 1 || entry.DbFile.Path.EndsWith("Event.sdf", StringComparison.OrdinalIgnoreCase))
                             {
-                                int x = entry.DbFile.Age;
+                                int age = entry.DbFile.Age;
                                 if (_entries.Count == 1)
                                 {
                                     var fileagetodelete = DateTime.Now;
@@ -192,7 +192,7 @@ namespace ValteMex.PelvaRen.Data
 
                                 // Age and MaxUserSetDataRetention are both treated as days here,
                                 // because the retention value also feeds TimeSpan.FromDays.
-                                if (x < Params.MaxUserSetDataRetention)
+                                if (age < Params.MaxUserSetDataRetention)
                                 {
                                     var fileagetodelete = DateTime.Now;
                                     fileagetodelete = fileagetodelete.Subtract(
@@ -403,7 +403,7 @@ namespace ValteMex.PelvaRen.Data
             if (Shared.TraceQueries.Enabled)
             {
                 start = HighResTime.GetTime();
-                LogProxy.Logger.Write(this, string.Format(@"{0,-3}{1,-8}{2,-15}{3}", string.Empty, string.Empty, "GetEventCount()", string.Empty), LogType.Verbose);
+                LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, string.Empty, string.Empty, "GetEventCount()", string.Empty), LogType.Verbose);
             }
 
             long totalCount = 0;
@@ -527,7 +527,7 @@ namespace ValteMex.PelvaRen.Data
 
         public void ReadSettings()
         {
-            string[] uoms = new string[]
+            string[] settingNames = new string[]
                 {
                 "DBM_Restriction",
                 "DBM_SizeLimit",
@@ -539,21 +539,21 @@ namespace ValteMex.PelvaRen.Data
             string[] results = new string[] { "Size", "4096", "0", "300" };
             try
             {
-                using (var DbConnection = new SqlCeConnection($@"Data Source={Path.Combine(Folder, @"System.sdf")};Max Database Size=4091; Persist Security Info=False;"))
+                using (var connection = new SqlCeConnection($@"Data Source={Path.Combine(Folder, @"System.sdf")};Max Database Size=4091; Persist Security Info=False;"))
                 {
-                    DbConnection.Open();
-                    using (var Command = new SqlCeCommand() { Connection = DbConnection })
+                    connection.Open();
+                    using (var command = new SqlCeCommand() { Connection = connection })
                     {
-                    for (int i = 0; i < uoms.Length; i++)
+                    for (int i = 0; i < settingNames.Length; i++)
                     {
-                        Command.CommandText = @"SELECT [Value] From [WebSettings] WHERE [Name]=@name";
-                        Command.Parameters.Clear();
-                        Command.Parameters.AddWithValue("@name", uoms[i]);
-                        object v = Command.ExecuteScalar();
+                        command.CommandText = @"SELECT [Value] From [WebSettings] WHERE [Name]=@name";
+                        command.Parameters.Clear();
+                        command.Parameters.AddWithValue("@name", settingNames[i]);
+                        object v = command.ExecuteScalar();
                         if (v != null)
                         {
                             // A missing row or a NULL value leaves the default in place.
-                            if((v != DBNull.Value)) results[i] = v as string;
+                            if (v != DBNull.Value) results[i] = v as string;
                         }
                     }
 
@@ -574,13 +574,13 @@ namespace ValteMex.PelvaRen.Data
                
 
 
-                    var WebDoc = new XmlDocument();
-                    WebDoc.XmlResolver = null;
+                    var webDoc = new XmlDocument();
+                    webDoc.XmlResolver = null;
                     // web.config is read from the parent of the database folder. executionTimeout
                     // is in seconds and is stored as milliseconds.
-                    WebDoc.Load(@Path.Combine(Folder, @"..\web.config"));
-                    XmlNode cacheNode = WebDoc.SelectSingleNode("/configuration/system.web/httpRuntime");
-                    Intervals.QueryTimeout = 1000 * int.Parse(cacheNode.Attributes["executionTimeout"].Value);
+                    webDoc.Load(Path.Combine(Folder, @"..\web.config"));
+                    XmlNode httpRuntimeNode = webDoc.SelectSingleNode("/configuration/system.web/httpRuntime");
+                    Intervals.QueryTimeout = 1000 * int.Parse(httpRuntimeNode.Attributes["executionTimeout"].Value);
                 }
 
                 if (Shared.TraceLogging.Enabled || Shared.TraceQueries.Enabled)

@@ -23,18 +23,18 @@ namespace ValteMex.PelvaRen.Data
         {
             get
             {
-                long MaxEID = this.MaxEID;
-                if (MaxEID >= 1)
+                long maxEID = MaxEID;
+                if (maxEID >= 1)
                 {
-                    using (SqlCeCommand cmdGetAge = new SqlCeCommand("SELECT MsgDate FROM PelvaRenEvent WHERE EID=" + MaxEID, Connection))
+                    using (SqlCeCommand cmdGetAge = new SqlCeCommand("SELECT MsgDate FROM PelvaRenEvent WHERE EID=" + maxEID, Connection))
                     {
-                        string MsgDate = cmdGetAge.ExecuteScalar() as string;
-                        if (MsgDate != null)
+                        string msgDate = cmdGetAge.ExecuteScalar() as string;
+                        if (msgDate != null)
                         {
                             try
                             {
-                                DateTime EventDate = DateTime.Parse(MsgDate);
-                                return (DateTime.Now - EventDate).Days;
+                                DateTime eventDate = DateTime.Parse(msgDate);
+                                return (DateTime.Now - eventDate).Days;
                             }
                             catch (Exception)
                             {
@@ -59,8 +59,8 @@ namespace ValteMex.PelvaRen.Data
             {
                 using (SqlCeCommand cmdMax = new SqlCeCommand("SELECT MAX(EID) FROM PelvaRenEvent", Connection))
                 {
-                    object EID = cmdMax.ExecuteScalar();
-                    return EID == System.DBNull.Value ? -1 : (long)EID;
+                    object eid = cmdMax.ExecuteScalar();
+                    return eid == System.DBNull.Value ? -1 : (long)eid;
                 }
             }
         }
@@ -71,8 +71,8 @@ namespace ValteMex.PelvaRen.Data
             {
                 using (SqlCeCommand cmdMin = new SqlCeCommand("SELECT MIN(EID) FROM PelvaRenEvent", Connection))
                 {
-                    object EID = cmdMin.ExecuteScalar();
-                    return EID == System.DBNull.Value ? -1 : (long)EID;
+                    object eid = cmdMin.ExecuteScalar();
+                    return eid == System.DBNull.Value ? -1 : (long)eid;
                 }
             }
         }
@@ -134,19 +134,10 @@ namespace ValteMex.PelvaRen.Data
 
         internal void DeleteAgedData(DateTime dAge)
         {
-            //fills cache if not done already
-            long MaxEID = this.MaxEID;
-            try
+            using (SqlCeCommand cmdDelete = new SqlCeCommand("Delete  FROM PelvaRenEvent WHERE convert(datetime,MsgDate,101)  < @Age", Connection))
             {
-                using (SqlCeCommand cmdDelete = new SqlCeCommand("Delete  FROM PelvaRenEvent WHERE convert(datetime,MsgDate,101)  < @Age", Connection))
-                {
-                    cmdDelete.Parameters.Add("@Age", SqlDbType.DateTime).Value = dAge.Date;
-                    cmdDelete.ExecuteNonQuery();
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                cmdDelete.Parameters.Add("@Age", SqlDbType.DateTime).Value = dAge.Date;
+                cmdDelete.ExecuteNonQuery();
             }
         }
 
@@ -311,34 +302,34 @@ namespace ValteMex.PelvaRen.Data
             {
                 double dStart = HighResTime.GetTime();
                 long count = 0;
-                string strDllSql = Shared.Sql2CacheKey((string)queryObj["Sql"]);
+                string cacheKey = Shared.Sql2CacheKey((string)queryObj["Sql"]);
                 lock (this.Cache)
                 {
-                    entry = Cache[strDllSql] as CacheEntry;
+                    entry = Cache[cacheKey] as CacheEntry;
                 }
                 if (entry != null)
                 {
                     //- Adapt the cache table entry to changes on the log files... -//
                     if (!ReadOnly)
-                        UpdateEventCountCache(strDllSql);
+                        UpdateEventCountCache(cacheKey);
 
                     //- ... and take the new count. -//
                     lock (this.Cache)
                     {
-                        count = ((CacheEntry) Cache[strDllSql]).Count;
+                        count = ((CacheEntry) Cache[cacheKey]).Count;
                     }
                 }
                 else
                 {
                     //- Get the results from db (if not cached) -//
-                    using (SqlCeCommand cmd = new SqlCeCommand("SELECT COUNT(EID) " + strDllSql, Connection))
+                    using (SqlCeCommand cmd = new SqlCeCommand("SELECT COUNT(EID) " + cacheKey, Connection))
                     {
                         object result = cmd.ExecuteScalar();
                         count = result == null || result == System.DBNull.Value ? 0 : System.Convert.ToInt64(result);
                     }
                     lock (this.Cache)
                     {
-                        Cache[strDllSql] = new CacheEntry { Count = count, MaxEID = MaxEID };
+                        Cache[cacheKey] = new CacheEntry { Count = count, MaxEID = MaxEID };
                     }
                 }
                 if (Shared.TraceQueries.Enabled)
@@ -404,7 +395,7 @@ namespace ValteMex.PelvaRen.Data
                 {
                     if (Shared.TraceQueries.Enabled)
                     {
-                        LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", nameString, "", Thread.CurrentThread.Name, "Thread completed its part of the query processing"), LogType.Verbose);
+                        LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, nameString, "", Thread.CurrentThread.Name, "Thread completed its part of the query processing"), LogType.Verbose);
                     }
 
                     //- Invoke the final action -//
@@ -451,8 +442,8 @@ namespace ValteMex.PelvaRen.Data
                         long end = args.Offset + args.PageSize;
                         while (rdr.Read())
                         {
-                            long EID = ++args.RecordsFound;
-                            if (EID <= end)
+                            long recordNumber = ++args.RecordsFound;
+                            if (recordNumber <= end)
                             {
                                 rdr.GetValues(args.Values);
                                 args.Table.Rows.Add(args.Values);
@@ -493,8 +484,8 @@ namespace ValteMex.PelvaRen.Data
                 cmdCreateTable.Connection = connection;
 
                 //- Create PelvaRenEvent table -//
-                string EID = string.Format("EID BIGINT IDENTITY ({0},1) PRIMARY KEY NOT NULL", Seed);
-                cmdCreateTable.CommandText = string.Format("CREATE TABLE {0} ({1},{2},{3},{4},{5},{6},{7})", "PelvaRenEvent", EID, "MsgDate NVARCHAR(10)", "MsgTime NVARCHAR(8)", "MsgFacility NVARCHAR(8)", "MsgLevel NVARCHAR(8)", "MsgHostname NVARCHAR(255)", "MsgText NVARCHAR(4000)");
+                string eidColumn = string.Format("EID BIGINT IDENTITY ({0},1) PRIMARY KEY NOT NULL", Seed);
+                cmdCreateTable.CommandText = string.Format("CREATE TABLE {0} ({1},{2},{3},{4},{5},{6},{7})", "PelvaRenEvent", eidColumn, "MsgDate NVARCHAR(10)", "MsgTime NVARCHAR(8)", "MsgFacility NVARCHAR(8)", "MsgLevel NVARCHAR(8)", "MsgHostname NVARCHAR(255)", "MsgText NVARCHAR(4000)");
                 cmdCreateTable.ExecuteNonQuery();
                 cmdCreateTable.CommandText = "CREATE INDEX PK_PelvaRenEvent ON PelvaRenEvent(EID)";
                 cmdCreateTable.ExecuteNonQuery();
@@ -529,8 +520,8 @@ namespace ValteMex.PelvaRen.Data
                                     //- Log output in the style of the default query -//
                                     if (Shared.TraceQueries.Enabled)
                                     {
-                                        LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", args.QueryProcessorId, "", FileName, "Search term has been found"), LogType.Verbose);
-                                        LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", args.QueryProcessorId, "", FileName, "Event index: " + args.RecordsFound), LogType.Verbose);
+                                        LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, args.QueryProcessorId, "", FileName, "Search term has been found"), LogType.Verbose);
+                                        LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, args.QueryProcessorId, "", FileName, "Event index: " + args.RecordsFound), LogType.Verbose);
                                     }
 
                                     foundEID = args.RecordsFound;
@@ -588,8 +579,8 @@ namespace ValteMex.PelvaRen.Data
                                 //- Log output in the style of the default query -//
                                 if (Shared.TraceQueries.Enabled)
                                 {
-                                    LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", args.QueryProcessorId, "", FileName, "Search term has been found"), LogType.Verbose);
-                                    LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", args.QueryProcessorId, "", FileName, "Event index: " + args.RecordsFound), LogType.Verbose);
+                                    LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, args.QueryProcessorId, "", FileName, "Search term has been found"), LogType.Verbose);
+                                    LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, args.QueryProcessorId, "", FileName, "Event index: " + args.RecordsFound), LogType.Verbose);
                                 }
 
                                 args.Completed = true;
@@ -689,7 +680,7 @@ namespace ValteMex.PelvaRen.Data
                             nameString = name.Substring(0, idx);
                     }
 
-                    LogProxy.Logger.Write(this, string.Format("{0,-3}{1,-8}{2,-15}{3}", nameString, "", FileName, "UpdateEventCountCache() - " + count), LogType.Verbose);
+                    LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, nameString, "", FileName, "UpdateEventCountCache() - " + count), LogType.Verbose);
                 }
             }
             catch (SqlCeException exSqlCe)

@@ -324,9 +324,7 @@ namespace ValteMex.PelvaRen.Data
             if (InvokeRequired)
             {
                 // Re-invokes itself on the owning thread; sb is passed through the args array.
-                DiagInfo plzCall = GetDiagnosticInfo;
-                object[] args = { sb, level };
-                Invoke(plzCall, args);
+                Invoke(new DiagInfo(GetDiagnosticInfo), new object[] { sb, level });
             }
             else
             {

@@ -70,7 +70,7 @@ namespace ValteMex.PelvaRen.Data
         /// </summary>
         internal bool IsInitialized
         {
-            get { return null == _eventDbManager ? false : true; }
+            get { return null != _eventDbManager; }
         }
 
         #endregion Properties

@@ -250,8 +250,8 @@ namespace ValteMex.PelvaRen.Data
 			table.Rows.Add(new object[] {0L});
 			queryObj["ResultTable"] = table;
 
-			List<Thread> treads = new List<Thread>();
-			queryObj.Add("QueryThreads", treads);
+			List<Thread> threads = new List<Thread>();
+			queryObj.Add("QueryThreads", threads);
 
 			bool multiThreaded = queryObj.ContainsKey("MultiThreaded") && (bool) queryObj["MultiThreaded"];
 
@@ -263,7 +263,7 @@ namespace ValteMex.PelvaRen.Data
 			{
 				initialDbs[i] = dbs[0];
 				dbs.RemoveAt(0);
-				treads.Add(_threads[i].BaseThread);
+				threads.Add(_threads[i].BaseThread);
 			}
 
 			for (int i = initialDbs.Length - 1; i >= 0; i -= 1)
@@ -274,9 +274,9 @@ namespace ValteMex.PelvaRen.Data
 		{
 			lock (queryObj["SyncObj"])
 			{
-				List<Thread> treads = queryObj["QueryThreads"] as List<Thread>;
-				treads.Remove(Thread.CurrentThread);
-				if (treads.Count > 0)
+				List<Thread> threads = queryObj["QueryThreads"] as List<Thread>;
+				threads.Remove(Thread.CurrentThread);
+				if (threads.Count > 0)
 				{
 					if (Shared.TraceQueries.Enabled)
 						LogProxy.Logger.Write(this, string.Format(Shared.TraceQueryFormat, Id, "", "Status", "Not all threads have completed yet"), LogType.Verbose);		
