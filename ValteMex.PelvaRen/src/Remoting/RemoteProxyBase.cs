@@ -231,8 +231,7 @@ namespace ValteMex.PelvaRen.Remoting
                         if (handler.Target is RemoteProxyBase)
                         {
                             hasPeers = true;
-                            RemoteProxyBase sender = this;
-                            _ = handler.BeginInvoke(sender, EventArgs.Empty, AsyncInvokeCallback, handler);
+                            handler.BeginInvoke(this, EventArgs.Empty, AsyncInvokeCallback, handler);
                         }
                         else
                             handler(this, EventArgs.Empty);

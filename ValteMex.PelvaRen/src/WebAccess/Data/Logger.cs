@@ -170,7 +170,7 @@ namespace ValteMex.PelvaRen.WebAccess.Data
 						Common.LogType.Info);
 
 					_proxy.Close();
-					PelvaRen.Data.EventManager.Instance.Dispose();
+					Data.EventManager.Instance.Dispose();
 				}
 				else
 				{
