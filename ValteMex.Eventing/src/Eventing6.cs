@@ -115,7 +115,7 @@ namespace ValteMex.Eventing
             buffer = Marshal.AllocHGlobal(width);
             if (buffer == IntPtr.Zero)
             {
-                throw new Exception(String.Format("Failed to allocate space for rendered data.", new object[] { }));
+                throw new Exception("Failed to allocate space for rendered data.");
             }
 
             // The render context is needed only for the RenderValues calls. Wrapping it here
@@ -147,7 +147,7 @@ namespace ValteMex.Eventing
 
                     if (buffer == IntPtr.Zero)
                     {
-                        throw new Exception(String.Format("Failed to allocate space for rendered data.", new object[] { }));
+                        throw new Exception("Failed to allocate space for rendered data.");
                     }
                     // width follows the new allocation, so the retry passes the real size of the
                     // buffer it writes into.
@@ -319,7 +319,7 @@ namespace ValteMex.Eventing
             buffer = Marshal.AllocHGlobal(width);
             if (buffer == IntPtr.Zero)
             {
-                throw new Exception(String.Format("Failed to allocate space for rendered data.", new object[] { }));
+                throw new Exception("Failed to allocate space for rendered data.");
             }
             // Same pattern as above: the context is closed with EvtClose when the block ends,
             // including when an exception is thrown inside it.
@@ -341,7 +341,7 @@ namespace ValteMex.Eventing
 
                     if (buffer == IntPtr.Zero)
                     {
-                        throw new Exception(String.Format("Failed to allocate space for rendered data.", new object[] { }));
+                        throw new Exception("Failed to allocate space for rendered data.");
                     }
                     // width must match the new allocation so the retry does not report a larger
                     // buffer than it has.
@@ -1277,9 +1277,8 @@ namespace ValteMex.Eventing
                         {
                             //If you want SysTime representation in c#.
                             IntPtr st = new IntPtr((long)var.SysTimeVal);
-                            DateTime SysTime = new System.DateTime(Marshal.ReadInt16(st, 0), Marshal.ReadInt16(st, 2), Marshal.ReadInt16(st, 6),
+                            result = new DateTime(Marshal.ReadInt16(st, 0), Marshal.ReadInt16(st, 2), Marshal.ReadInt16(st, 6),
                                 Marshal.ReadInt16(st, 8), Marshal.ReadInt16(st, 10), Marshal.ReadInt16(st, 12), Marshal.ReadInt16(st, 14));
-                            result = SysTime;
                             break;
                         }
                     // EventXml values are also UTF-16 strings behind a pointer, so they share this
@@ -1304,9 +1303,8 @@ namespace ValteMex.Eventing
                             {
                                 guid[i] = Marshal.ReadByte(var.GuidVal, i);
                             }
-                            //convert guid byte array into string
-                            Guid myGuid = new Guid(guid);
-                            result = myGuid;
+                            //convert guid byte array into Guid
+                            result = new Guid(guid);
                             break;
                         }
                 }
