@@ -104,8 +104,7 @@ namespace ValteMex.Licensing.KiwiCatTools.COMWrapper
       // This calls the manager's string-version overload directly and does not map the string to a
       // license version here, unlike the other legacy members. The result is wrapped even if it is
       // null, so a null surfaces only when a property is read.
-      IProductLicense pl = licenseManager.GetLicense(productName, productVersion, interactive, productRtmDate);
-      return new ProductLicenseWrapper(pl);
+      return new ProductLicenseWrapper(licenseManager.GetLicense(productName, productVersion, interactive, productRtmDate));
     }
 
     /// <summary>
@@ -124,8 +123,7 @@ namespace ValteMex.Licensing.KiwiCatTools.COMWrapper
       // new Version throws for null or for text that is not two to four dotted numbers, for
       // example "7.2" parses but "7" does not. No license lookup happens then. The wrapper is
       // built even if the lookup returns null.
-      IProductLicense pl = licenseManager.GetLicense(productName, new Version(productVersion), productVersionSpecification, licenseVersion, productRtmDate, interactive, forceOnlineCheck);
-      return new ProductLicenseWrapper(pl);
+      return new ProductLicenseWrapper(licenseManager.GetLicense(productName, new Version(productVersion), productVersionSpecification, licenseVersion, productRtmDate, interactive, forceOnlineCheck));
     }
 
     /// <summary>
